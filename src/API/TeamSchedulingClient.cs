@@ -22,10 +22,20 @@ namespace Velvario.TeamScheduling.API
     {
       if (TeamSchedulingAppInterop.GetUseBetaServices())
       {
-        return BetaApiEndpoint;
+        return WithApiHost(BetaApiEndpoint);
       }
 
-      return LiveApiEndpoint;
+      return WithApiHost(LiveApiEndpoint);
+    }
+
+    /// <summary>
+    /// The TEAMSCHEDULING_API_HOST setting (for example http://127.0.0.1:5080), when set, replaces
+    /// the scheme and host of the endpoint; its path stays.
+    /// </summary>
+    private static string WithApiHost(string endpoint)
+    {
+      var apiHost = Environment.GetEnvironmentVariable("TEAMSCHEDULING_API_HOST");
+      return string.IsNullOrEmpty(apiHost) ? endpoint : apiHost.TrimEnd('/') + new Uri(endpoint).AbsolutePath;
     }
 
     public static async Task<UpdateResponse[]> GetTeamSchedulingUpdates(string[] currentProjectIds, DateTime lastUpdate)
