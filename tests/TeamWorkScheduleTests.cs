@@ -138,6 +138,11 @@ namespace Velvario.TeamScheduling.Tests
       Assert.Equal(DayStatusValues.Assigned, Schedule.TeamCalendar.GetDayStatus(Ann, Day(5), out var details));
       Assert.Contains("API design v3", details);
       Assert.Single(ServerRequests);
+
+      var dataChanges = m_DataChanges;
+      PollAgain(() => m_DataChanges > dataChanges);
+
+      Assert.Equal(-2, Schedule.GetProjectByGuid("drive-moved").Id);
     }
 
     [Fact]
