@@ -100,7 +100,7 @@ namespace Velvario.TeamScheduling
                            // Yearly holidays take their start year from the range start and their
                            // finish year from the range finish. For a range from 2023-12-30 to
                            // 2024-01-02, a yearly holiday from 12-31 to 01-01 becomes 2023-12-31
-                           // to 2024-01-01 23:59:59.
+                           // to 2024-01-01 23:59:59. YearlyOccurs then tests each year's occurrence.
                            DateTime holidayStart = GetHolidayDate(
                                holiday.StartDate,
                                holiday.Yearly,
@@ -111,7 +111,8 @@ namespace Velvario.TeamScheduling
                                holiday.Yearly,
                                finish.Year,
                                isFinishDate: true);
-                           return IntervalsOverlap(start, finish, holidayStart, holidayFinish);
+                           return YearlyOccurs(holiday.Yearly, holidayStart, holidayFinish,
+                               (s, f) => IntervalsOverlap(start, finish, s, f));
                        }).ToArray();
 
             // The company holidays above are compared with the exact range times. Personal time
@@ -119,11 +120,11 @@ namespace Velvario.TeamScheduling
             Holiday[] personalTimeOffs = Global.GetResourceOptions(
                     this.Email)
                 .TimeOff.Where(timeOff =>
-                       IntervalsOverlap(
-                           start.Date,
-                           finish.Date,
+                       YearlyOccurs(
+                           timeOff.Yearly,
                            GetHolidayDate(timeOff.StartDate, timeOff.Yearly, start.Year, isFinishDate: false),
-                           GetHolidayDate(timeOff.EndDate, timeOff.Yearly, finish.Year, isFinishDate: true))
+                           GetHolidayDate(timeOff.EndDate, timeOff.Yearly, finish.Year, isFinishDate: true),
+                           (s, f) => IntervalsOverlap(start.Date, finish.Date, s, f))
                      )
                     .ToArray();
 
@@ -441,7 +442,8 @@ TeamSchedulingAppInterop.GetProjectFile().Lang.ValueForKey("kChangeWorkingTime_T
                                                               holiday.Yearly,
                                                               day.Year,
                                                               isFinishDate: true);
-                                                          return DateBetween(day, holidayStart, holidayFinish);
+                                                          return YearlyOccurs(holiday.Yearly, holidayStart, holidayFinish,
+                                                              (s, f) => DateBetween(day, s, f));
                                                       });
             return holidays.ToArray();
         }
@@ -458,7 +460,7 @@ TeamSchedulingAppInterop.GetProjectFile().Lang.ValueForKey("kChangeWorkingTime_T
                 {
                     var holidayStart = GetHolidayDate(holiday.StartDate, holiday.Yearly, start.Year, isFinishDate: false);
                     var holidayFinish = GetHolidayDate(holiday.EndDate, holiday.Yearly, finish.Year, isFinishDate: true);
-                    return (holidayStart <= start && holidayFinish >= finish);
+                    return YearlyOccurs(holiday.Yearly, holidayStart, holidayFinish, (s, f) => s <= start && f >= finish);
                 });
 
             return holidays.ToArray();
@@ -469,10 +471,11 @@ TeamSchedulingAppInterop.GetProjectFile().Lang.ValueForKey("kChangeWorkingTime_T
             Holiday[] timeoffHolidays = Global.GetResourceOptions(
                     this.Email)
                 .TimeOff.Where(timeOff =>
-                               DateBetween(
-                                   day,
+                               YearlyOccurs(
+                                   timeOff.Yearly,
                                    GetHolidayDate(timeOff.StartDate, timeOff.Yearly, day.Year, isFinishDate: false),
-                                   GetHolidayDate(timeOff.EndDate, timeOff.Yearly, day.Year, isFinishDate: true)))
+                                   GetHolidayDate(timeOff.EndDate, timeOff.Yearly, day.Year, isFinishDate: true),
+                                   (s, f) => DateBetween(day, s, f)))
                     .ToArray();
             return timeoffHolidays;
         }
@@ -487,7 +490,7 @@ TeamSchedulingAppInterop.GetProjectFile().Lang.ValueForKey("kChangeWorkingTime_T
             {
                 var timeOffStart = GetHolidayDate(timeOff.StartDate, timeOff.Yearly, start.Year, isFinishDate: false);
                 var timeOffFinish = GetHolidayDate(timeOff.EndDate, timeOff.Yearly, finish.Year, isFinishDate: true);
-                return (timeOffStart <= start && timeOffFinish >= finish);
+                return YearlyOccurs(timeOff.Yearly, timeOffStart, timeOffFinish, (s, f) => s <= start && f >= finish);
             });
             return timeOffs.ToArray();
         }
@@ -564,6 +567,28 @@ TeamSchedulingAppInterop.GetProjectFile().Lang.ValueForKey("kChangeWorkingTime_T
         private static bool DateBetween(DateTime date, DateTime intervalStart, DateTime intervalEnd)
         {
             return ((date >= intervalStart) && (date < intervalEnd));
+        }
+
+        /// <summary>
+        /// Takes a yearly entry's dates as GetHolidayDate put them into the years of a range's start
+        /// and finish, and tests the entry's occurrence that begins in each year from the one
+        /// before the start up to the finish. An entry across the year end, such as 12-24 to 01-02,
+        /// ends in the year after it begins. Any other entry is tested as it is.
+        /// </summary>
+        private static bool YearlyOccurs(string yearlyStr, DateTime start, DateTime finish, Func<DateTime, DateTime, bool> test)
+        {
+            int years = finish.Year - start.Year;
+            if (!string.Equals(yearlyStr, "yes", StringComparison.OrdinalIgnoreCase) || start == DateTime.MinValue || years < 0)
+            {
+                return test(start, finish);
+            }
+            finish = finish.AddYears(-years);
+            if (finish < start) finish = finish.AddYears(1);
+            for (int year = -1; year <= years; year++)
+            {
+                if (test(start.AddYears(year), finish.AddYears(year))) return true;
+            }
+            return false;
         }
 
         /// <summary>

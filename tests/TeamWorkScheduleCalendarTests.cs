@@ -105,8 +105,11 @@ namespace Velvario.TeamScheduling.Tests
 
       Assert.Equal(DayStatusValues.TimeOff, Status(new DateTime(2030, 7, 4), out _));
       Assert.Equal(DayStatusValues.Free, Status(new DateTime(2030, 7, 5), out _));
+      Assert.Equal(DayStatusValues.TimeOff, Status(new DateTime(2030, 1, 1), out _));
+      Assert.Equal(DayStatusValues.TimeOff, Status(new DateTime(2030, 12, 31), out _));
+      Assert.True(m_Calendar.IsInTimeOff(Ann, new DateTime(2030, 12, 31, 9, 0, 0), new DateTime(2030, 12, 31, 17, 0, 0)));
       Assert.True(m_Calendar.IsOverlappingTimeOffHoliday(Ann, new DateTime(2029, 12, 30), new DateTime(2030, 1, 2), out var holidays));
-      Assert.Contains(holidays, holiday => holiday.Name == "New year");
+      Assert.Equal("New year", Assert.Single(holidays).Name);
       Assert.False(m_Calendar.IsOverlappingTimeOffHoliday(Ann, new DateTime(2030, 1, 2), new DateTime(2030, 1, 3), out holidays));
     }
 
