@@ -81,20 +81,21 @@ namespace Velvario.TeamScheduling
       // Captured here so the loop and its data updates run on the caller's synchronization
       // context. Calling this without one throws.
       var scheduler = TaskScheduler.FromCurrentSynchronizationContext();
+      var cancelToken = m_CancelPoolingUpdatesTokenSource.Token;
 
       m_PollUpdatesTask = new Task(async () =>
       {
-        while (Active)
+        while (Active && !cancelToken.IsCancellationRequested)
         {
           try
           {
-            // A cancelled token throws here and is caught below, so the loop only ends when Active
-            // is false.
-            m_CancelPoolingUpdatesTokenSource.Token.ThrowIfCancellationRequested();
+            // A cancelled token throws here and is caught below, so the loop ends when Active is
+            // false or its own token is cancelled.
+            cancelToken.ThrowIfCancellationRequested();
 
             await PerformUpdateAsync();
 
-            await Task.Delay(UpdateInterval, m_CancelPoolingUpdatesTokenSource.Token);
+            await Task.Delay(UpdateInterval, cancelToken);
           }
           catch (OperationCanceledException)
           {
@@ -102,7 +103,7 @@ namespace Velvario.TeamScheduling
           }
         }
 
-        m_PollUpdatesTask = null;
+        if (cancelToken == m_CancelPoolingUpdatesTokenSource.Token) m_PollUpdatesTask = null;
       });
 
       m_PollUpdatesTask.Start(scheduler);
@@ -214,7 +215,8 @@ namespace Velvario.TeamScheduling
     }
 
     /// <summary>
-    /// Only swaps the token source. The running loop exits on its own once Active is false.
+    /// Only swaps the token source. The running loop exits once Active is false or it sees its
+    /// token cancelled.
     /// </summary>
     private void KillPollingUpdatesTask()
     {
