@@ -519,7 +519,8 @@ TeamSchedulingAppInterop.GetProjectFile().Lang.ValueForKey("kChangeWorkingTime_T
 
         /// <summary>
         /// Turns a stored holiday or time-off date into a DateTime. A yearly entry is moved into
-        /// currentYear, so 2019-12-25 becomes 2024-12-25 when currentYear is 2024. A finish date is
+        /// currentYear, so 2019-12-25 becomes 2024-12-25 when currentYear is 2024, and 02-29 becomes
+        /// 02-28 in a year that has no 29th. A finish date is
         /// pushed to 23:59:59 of its day so the whole last day counts. An empty date string gives
         /// DateTime.MinValue, or 23:59:59 of that first day for a finish date. A string that does
         /// not parse also leaves the date at MinValue.
@@ -548,7 +549,7 @@ TeamSchedulingAppInterop.GetProjectFile().Lang.ValueForKey("kChangeWorkingTime_T
                 {
                     if (date.Year != currentYear)
                     {
-                        date = new DateTime(currentYear, date.Month, date.Day);
+                        date = date.AddYears(currentYear - date.Year);
                     }
                 }
             }

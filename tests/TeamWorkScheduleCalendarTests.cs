@@ -102,11 +102,13 @@ namespace Velvario.TeamScheduling.Tests
       Global.Holidays.Add(Holiday("Independence day", "2020-07-04", "2020-07-04", "Yes"));
       Global.Holidays.Add(Holiday("Once", "2020-07-05", "2020-07-05", "no"));
       Global.Holidays.Add(Holiday("New year", "2019-12-31", "2020-01-01", "yes"));
+      Global.Holidays.Add(Holiday("Leap day", "2020-02-29", "2020-02-29", "yes"));
 
       Assert.Equal(DayStatusValues.TimeOff, Status(new DateTime(2030, 7, 4), out _));
       Assert.Equal(DayStatusValues.Free, Status(new DateTime(2030, 7, 5), out _));
       Assert.Equal(DayStatusValues.TimeOff, Status(new DateTime(2030, 1, 1), out _));
       Assert.Equal(DayStatusValues.TimeOff, Status(new DateTime(2030, 12, 31), out _));
+      Assert.Equal(DayStatusValues.TimeOff, Status(new DateTime(2030, 2, 28), out _));
       Assert.True(m_Calendar.IsInTimeOff(Ann, new DateTime(2030, 12, 31, 9, 0, 0), new DateTime(2030, 12, 31, 17, 0, 0)));
       Assert.True(m_Calendar.IsOverlappingTimeOffHoliday(Ann, new DateTime(2029, 12, 30), new DateTime(2030, 1, 2), out var holidays));
       Assert.Equal("New year", Assert.Single(holidays).Name);
