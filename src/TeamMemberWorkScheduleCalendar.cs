@@ -42,10 +42,10 @@ namespace Velvario.TeamScheduling
             assignmentsRollup.Scheduled = new List<ResourceAssignment>();
             assignmentsRollup.Unscheduled = new ArrayList();
             foreach (ResourceAssignment result in
-                m_Assignments.Select(ra =>
-                                    new ResourceAssignment(teamMemberResource, ra.StartDate, ra.FinishDate)
+                m_Assignments.Select(assignment =>
+                                    new ResourceAssignment(teamMemberResource, assignment.StartDate, assignment.FinishDate)
                                     {
-                                        Tag = ra
+                                        Tag = assignment
                                     }))
             {
                 if (result.IsUnscheduled == false)
@@ -504,16 +504,16 @@ TeamSchedulingAppInterop.GetProjectFile().Lang.ValueForKey("kChangeWorkingTime_T
         {
             var project = TeamSchedulingAppInterop.GetProjectFile();
             if (project == null) return null;
-            var resourceCalendar =
+            var resource =
                 project.GetAllResources().Cast<Resource>().FirstOrDefault(
                     r => !string.IsNullOrEmpty(r.EmailAddress) && r.EmailAddress.ToLower() == this.Email);
-            if (resourceCalendar != null)
+            if (resource != null)
             {
-                resourceCalendar = project.getResourceByUniqueID(resourceCalendar.UniqueID);
+                resource = project.getResourceByUniqueID(resource.UniqueID);
             }
-            return ((resourceCalendar != null)
-                    && (resourceCalendar.ResourceCalendar != null))
-                       ? resourceCalendar.ResourceCalendar
+            return ((resource != null)
+                    && (resource.ResourceCalendar != null))
+                       ? resource.ResourceCalendar
                        : project.GetProjectCalendar();
         }
 

@@ -56,7 +56,7 @@ namespace Velvario.TeamScheduling
 
     private Task m_PollUpdatesTask;
 
-    private CancellationTokenSource m_CancelPoolingUpdatesTokenSource = new CancellationTokenSource();
+    private CancellationTokenSource m_CancelPollingUpdatesTokenSource = new CancellationTokenSource();
 
     private TeamWorkSchedule()
     {
@@ -81,7 +81,7 @@ namespace Velvario.TeamScheduling
       // Captured here so the loop and its data updates run on the caller's synchronization
       // context. Calling this without one throws.
       var scheduler = TaskScheduler.FromCurrentSynchronizationContext();
-      var cancelToken = m_CancelPoolingUpdatesTokenSource.Token;
+      var cancelToken = m_CancelPollingUpdatesTokenSource.Token;
 
       m_PollUpdatesTask = new Task(async () =>
       {
@@ -103,7 +103,7 @@ namespace Velvario.TeamScheduling
           }
         }
 
-        if (cancelToken == m_CancelPoolingUpdatesTokenSource.Token) m_PollUpdatesTask = null;
+        if (cancelToken == m_CancelPollingUpdatesTokenSource.Token) m_PollUpdatesTask = null;
       });
 
       m_PollUpdatesTask.Start(scheduler);
@@ -227,8 +227,8 @@ namespace Velvario.TeamScheduling
 
       // Note: Poll Tasks can't be killed, only cooperatively cancelled so once we're responsive to the
       //       cancel token, we can re-inistialize it for the next time we're killed.
-      m_CancelPoolingUpdatesTokenSource.Cancel();
-      m_CancelPoolingUpdatesTokenSource = new CancellationTokenSource();
+      m_CancelPollingUpdatesTokenSource.Cancel();
+      m_CancelPollingUpdatesTokenSource = new CancellationTokenSource();
     }
 
     /// <summary>

@@ -61,14 +61,14 @@ namespace Velvario.TeamScheduling.API
 
       var content = new StringContent(jsonString, Encoding.UTF8, "application/json");
 
-      var json = await m_HttpClient.PostAsync(GetApiEndpoint(), content);
+      var response = await m_HttpClient.PostAsync(GetApiEndpoint(), content);
 
       // A non-success status throws, and PerformUpdateAsync swallows it.
-      json.EnsureSuccessStatusCode();
+      response.EnsureSuccessStatusCode();
 
-      var content2 = await json.Content.ReadAsStringAsync();
+      var responseJson = await response.Content.ReadAsStringAsync();
 
-      var updates = JsonConvert.DeserializeObject<UpdateResponse[]>(content2);
+      var updates = JsonConvert.DeserializeObject<UpdateResponse[]>(responseJson);
 
       return updates;
     }
