@@ -207,7 +207,6 @@ namespace Velvario.TeamScheduling
         /// </summary>
         public DayStatusValues GetDayStatus(DateTime day, out string details)
         {
-            var detailsBuilder = new StringBuilder();
             {
                 var calendar = GetResourceCalendar();
                 MPXCalendarException exception = null;

@@ -103,7 +103,10 @@ namespace Velvario.TeamScheduling
           }
         }
 
-        if (cancelToken == m_CancelPollingUpdatesTokenSource.Token) m_PollUpdatesTask = null;
+        if (cancelToken == m_CancelPollingUpdatesTokenSource.Token)
+        {
+          m_PollUpdatesTask = null;
+        }
       });
 
       m_PollUpdatesTask.Start(scheduler);
